@@ -203,5 +203,3 @@ public sealed class ArticleReaderService
     }
 }
 
-public sealed record ArticleExtraction(string Text, IReadOnlyList<Uri> Images, Uri PageUrl);
-public sealed record OfflineArticleResult(string HtmlPath, string Text, int ImageCount);

@@ -1,6 +1,5 @@
 namespace Pelvovo.Intelligence;
 
-using Pelvovo.Persistence;
 
 /// <summary>Governs the OPTIONAL AI: which backend generates the answers.</summary>
 /// <remarks>

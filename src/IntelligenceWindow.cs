@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Pelvovo.Persistence;
 
 public sealed class IntelligenceWindow : Window
 {
@@ -29,16 +28,16 @@ public sealed class IntelligenceWindow : Window
         _result.Background = Brush("#1F1D1A"); _result.Foreground = Brush("#CFC8BC"); _result.BorderBrush = Brush("#34302B"); _result.Padding = new Thickness(14);
         root.Children.Add(_result); Content = root;
         // Set on load because settings are read after the window is created.
-        Loaded += (_, _) => _status.Text = Locale.AppLanguage.T(_engine.Description);
+        Loaded += (_, _) => _status.Text = AppLanguage.T(_engine.Description);
     }
-    internal static SolidColorBrush Brush(string c) => Pelvovo.UI.AppTheme.Themed(c);
+    internal static SolidColorBrush Brush(string c) => AppTheme.Themed(c);
     private static Button Button(string text) => new() { Content = text, Padding = new Thickness(13, 8, 13, 8), Cursor = Cursors.Hand };
     /// <summary>
     /// Status updates only when the dialog is confirmed.
     /// </summary>
     private async void Settings_Click(object sender, RoutedEventArgs e)
     {
-        if (new AiSettingsWindow(_engine) { Owner = this }.ShowDialog() == true) _status.Text = Locale.AppLanguage.T(_engine.Description);
+        if (new AiSettingsWindow(_engine) { Owner = this }.ShowDialog() == true) _status.Text = AppLanguage.T(_engine.Description);
     }
     private async void Brief_Click(object sender, RoutedEventArgs e)
     {

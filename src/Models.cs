@@ -71,6 +71,11 @@ public sealed class SmartFilter
  public bool ImageOnly {get;set;}
  public bool UnreadOnly {get;set;}
  public bool StarredOnly {get;set;}
+ /// <summary>
+ /// The story list criteria this filter stands for: Query searches title, summary and content, and
+ /// Source matches part of the source name.
+ /// </summary>
+ public StoryCriteria ToCriteria()=>new(){Text=Query,SourceName=Source,Author=Author,Category=Category,MaxAgeDays=MaxAgeDays,ImageOnly=ImageOnly,UnreadOnly=UnreadOnly,StarredOnly=StarredOnly};
  public override string ToString()=>Name;
 }
 
@@ -128,4 +133,40 @@ public sealed class DashboardSnapshot
  public string LatestRelease { get; set; } = "No release checks yet";
  public List<int> HourlyActivity { get; set; } = new();
  public List<int> DailyActivity { get; set; } = new();
+}
+
+public sealed class WebsiteMonitor
+{
+ public long Id {get;set;}
+ public string Name {get;set;}="";
+ public string Url {get;set;}="";
+ public string RegionXPath {get;set;}="";
+ public string LastChecked {get;set;}="";
+ public string LastError {get;set;}="";
+ /// <summary>
+ /// Shows the last check in local time (raw when it fails to parse) and the last error, if any.
+ /// </summary>
+ public override string ToString()=>Name+"  ·  "+(DateTimeOffset.TryParse(LastChecked,out var t)?t.ToLocalTime().ToString("g"):LastChecked)+(string.IsNullOrWhiteSpace(LastError)?"":"  ·  "+LastError);
+}
+
+public sealed class WebsiteChange
+{
+ public string ChangedUtc {get;set;}="";
+ public string PreviousText {get;set;}="";
+ public string CurrentText {get;set;}="";
+ public override string ToString()=>DateTimeOffset.TryParse(ChangedUtc,out var t)?t.ToLocalTime().ToString("dd MMM · HH:mm"):ChangedUtc;
+}
+
+public sealed class AppNotification
+{
+ public long Id {get;set;}
+ public string Kind {get;set;}="";
+ public string Title {get;set;}="";
+ public string Body {get;set;}="";
+ public string CreatedUtc {get;set;}="";
+ public bool IsRead {get;set;}
+ /// <summary>
+ /// Unread rows start with a dot, so they stand out in the Notifications Center.
+ /// </summary>
+ public override string ToString()=>(IsRead?"    ":"●  ")+(DateTimeOffset.TryParse(CreatedUtc,out var t)?t.ToLocalTime().ToString("dd MMM HH:mm"):CreatedUtc)+"  ·  "+Title+"  —  "+Body;
 }

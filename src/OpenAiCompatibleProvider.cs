@@ -52,6 +52,7 @@ public sealed class OpenAiCompatibleProvider : IIntelligenceProvider
     readonly HttpClient _client;
     public string? ApiKey { get; set; }
     static readonly HttpClient Shared = new() { Timeout = TimeSpan.FromMinutes(3) };
+    public OpenAiCompatibleProvider(HttpClient? client) => _client = client ?? Shared;
     public static Uri ValidateEndpoint(string? address)
     {
         // Credentials, a query or a fragment are rejected because paths are later joined onto this
@@ -97,7 +98,7 @@ public sealed class OpenAiCompatibleProvider : IIntelligenceProvider
         return data.EnumerateArray().Select(x => x.TryGetProperty("id", out var id) ? id.GetString() : null).Where(x => !string.IsNullOrWhiteSpace(x)).Order(StringComparer.OrdinalIgnoreCase).ToList()!;
     }
 
-    public async Task<string> GenerateAsync(string endpoint, string model, string systemPrompt, string prompt, string format = "json", CancellationToken cancellationToken = default)
+    public async Task<string> GenerateAsync(string endpoint, string model, string systemPrompt, string prompt, string? format = "json", CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(model)) throw new InvalidOperationException("Choose a model in AI settings.");
         var root = ValidateEndpoint(endpoint);

@@ -89,7 +89,7 @@ public sealed class SoftwareMonitorWindow : Window
     /// bar, since an escaping exception here would bring down the dispatcher. The project list is
     /// reloaded so that new latest tags and errors appear.
     /// </summary>
-    private async void Check_Click(object sender, RoutedEventArgs e){ _status.Text="Checking software release sources…"; try{var result=await _service.CheckAllAsync(); await LoadProjectsAsync(); _status.Text=$"Release check complete · {result.Updated} new version(s) · {result.Errors} error(s)";}catch(Exception x){_status.Text="Release check failed · "+x.Message;} }
+    private async void Check_Click(object sender, RoutedEventArgs e){ _status.Text="Checking software release sources…"; try{var result=await _service.CheckAllAsync(); await LoadProjectsAsync(); _status.Text=$"Release check complete · {result.Updates} new version(s) · {result.Errors} error(s)";}catch(Exception x){_status.Text="Release check failed · "+x.Message;} }
     private async void Add_Click(object sender, RoutedEventArgs e)
     {
         var dialog=new AddGitHubProjectDialog { Owner=this };

@@ -21,3 +21,15 @@ public sealed record StoryCriteria
     public int Sort { get; init; }
     public bool ListOnly { get; init; }
 }
+
+/// <summary>
+/// Values for StoryCriteria.Sort, in the order of the main window's sort list. Any other value,
+/// 0 included, sorts newest first.
+/// </summary>
+public static class StorySort
+{
+    public const int SourceAndDate = 1;
+    public const int CategoryAndDate = 2;
+    public const int AuthorAndDate = 3;
+    public const int Oldest = 4;
+}

@@ -1,7 +1,6 @@
 namespace Pelvovo.Intelligence;
 
 using System.Text.RegularExpressions;
-using Pelvovo.Persistence;
 
 /// <summary>
 /// Momentum is a ratio minus one, e.g. 5 recent and 0 prior gives (5.5/0.5)-1 = 10, shown as
