@@ -80,9 +80,10 @@ public sealed class KeywordExpression
         if (_position >= _tokens.Count)
             throw new FormatException("Expected a keyword after the operator.");
 
-        // Anything reaching this point is a term; a leading operator like "OR x" is rejected here.
+        // Anything reaching this point is a term; a leading operator like "OR x" or "or x" is
+        // rejected here.
         var raw = _tokens[_position++];
-        if (raw is "OR" or "AND" or ")")
+        if (raw.ToUpperInvariant() is "OR" or "AND" or ")")
             throw new FormatException("Unexpected token: " + raw);
         // Quotes are stripped only when the token starts and ends with one; the phrase is then
         // matched as typed, spaces included.

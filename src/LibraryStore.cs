@@ -913,9 +913,9 @@ CREATE TABLE IF NOT EXISTS ai_notes(story_id TEXT PRIMARY KEY,summary TEXT NOT N
                 var hours = (utcNow - published).TotalHours;
                 if (hours >= 0 && hours < 24)
                     snapshot.HourlyActivity[23 - (int)hours]++;
-                // The day distance compares utcNow's date with the publication's local date. 0
+                // The day distance compares local dates, as the chart's day labels are local. 0
                 // means the same day and goes to bucket 6.
-                var days = (utcNow.Date - published.ToLocalTime().Date).Days;
+                var days = (utcNow.ToLocalTime().Date - published.ToLocalTime().Date).Days;
                 if (days >= 0 && days < 7)
                     snapshot.DailyActivity[6 - days]++;
             }
