@@ -119,7 +119,9 @@ public sealed class WebsiteMonitorWindow : Window
             var uri = new Uri(dialog.PageUrl);
             await _store.AddMonitorAsync(uri.Host + uri.AbsolutePath.TrimEnd('/'), dialog.PageUrl, dialog.RegionXPath);
             var monitor = (await _store.GetMonitorsAsync()).First(x => x.Url == dialog.PageUrl);
-            await _store.SaveMonitorCheckAsync(monitor.Id, baseline.Hash, baseline.Text);
+            // A page that is already monitored keeps its region, so a capture of another region is
+            // not stored as its check.
+            if (monitor.RegionXPath == dialog.RegionXPath) await _store.SaveMonitorCheckAsync(monitor.Id, baseline.Hash, baseline.Text);
             await LoadMonitorsAsync();
             _monitors.SelectedItem = _monitors.ItemsSource.OfType<WebsiteMonitor>().First(x => x.Id == monitor.Id);
             _status.Text = AppLanguage.T("Page added; baseline captured.");
