@@ -64,8 +64,8 @@ public sealed class App : Application
 
     /// <summary>
     /// The stock controls take their colours from the palette keys AppTheme.Publish writes, so they
-    /// follow a theme switch. The stock combo box stays light in both modes, so its text takes the
-    /// dark accent-text colour, which AppTheme.Apply turns back to the text colour in light mode.
+    /// follow a theme switch. The stock combo box stays light in both modes, so its text keeps the
+    /// dark accent-text colour, which is outside the palette AppTheme.Apply remaps.
     /// </summary>
     private void AddStyles()
     {
@@ -74,7 +74,7 @@ public sealed class App : Application
         Resources[typeof(PasswordBox)] = Style(typeof(PasswordBox), (Control.BackgroundProperty, "Surface"), (Control.ForegroundProperty, "Text"), (Control.BorderBrushProperty, "Line"), (PasswordBox.CaretBrushProperty, "Text"));
         Resources[typeof(ListBox)] = Style(typeof(ListBox), (Control.BackgroundProperty, "Panel"), (Control.ForegroundProperty, "Text"), (Control.BorderBrushProperty, "Line"));
         Resources[typeof(CheckBox)] = Style(typeof(CheckBox), (Control.ForegroundProperty, "Text"));
-        Resources[typeof(ComboBox)] = Style(typeof(ComboBox), (Control.ForegroundProperty, "AccentText"));
+        Resources[typeof(ComboBox)] = new Style(typeof(ComboBox)) { Setters = { new Setter(Control.ForegroundProperty, AppTheme.Themed("#1A1408")) } };
     }
 
     private static Style Style(Type type, params (DependencyProperty Property, string Key)[] values)

@@ -43,6 +43,7 @@ public sealed class MainWindow : Window
     private Story? _current;
     private Func<string> _statusText = () => AppLanguage.T("Ready");
     private bool _refreshing;
+    private bool _checkingPages;
     private bool _loadingSources;
 
     public int RefreshIntervalMinutes { get; private set; }
@@ -85,10 +86,10 @@ public sealed class MainWindow : Window
         _monitorTimer.Tick += async (_, _) => await CheckMonitorsAsync();
         Loaded += async (_, _) =>
         {
-            await LoadSourcesAsync();
-            await LoadStoriesAsync();
             _refreshTimer.Start();
             _monitorTimer.Start();
+            try { await LoadSourcesAsync(); await LoadStoriesAsync(); }
+            catch (Exception ex) { AppLogger.Error("Could not load the library", ex); Status(() => ex.Message); }
         };
         Closed += (_, _) => { _refreshTimer.Stop(); _monitorTimer.Stop(); };
     }
@@ -504,15 +505,25 @@ public sealed class MainWindow : Window
     {
         await LoadSourcesAsync();
         await LoadStoriesAsync();
+        await ShowNotificationsAsync();
+    }
+
+    private async Task ShowNotificationsAsync()
+    {
         try { _notifications.ShowNew(await _store.GetNotificationsAsync()); }
         catch (Exception ex) { AppLogger.Error("Windows notifications failed", ex); }
     }
 
+    /// <summary>
+    /// Page checks change neither sources nor stories, so the lists stay as they are.
+    /// </summary>
     private async Task CheckMonitorsAsync()
     {
+        _checkingPages = true;
         try { await _monitors.CheckAllAsync(); }
         catch (Exception ex) { AppLogger.Error("Website check failed", ex); }
-        await AfterChecksAsync();
+        finally { _checkingPages = false; }
+        await ShowNotificationsAsync();
     }
 
     private async void RetrySource_Click(object sender, RoutedEventArgs e)
@@ -601,19 +612,34 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// A true result means new refresh values were saved or a backup was restored: the timer takes
-    /// the new interval and the lists are read again.
+    /// Backup and restore use the library's connection from another thread, so no refresh or page
+    /// check runs while the dialog is open. A true result means new refresh values were saved or a
+    /// backup was restored: the timer takes the new interval, and the settings and lists are read
+    /// again from the library.
     /// </summary>
     private async void Settings_Click(object sender, RoutedEventArgs e)
     {
-        var settings = new SettingsWindow(_database, _notifications, _store, RefreshIntervalMinutes, MaxConcurrentRequests);
-        if (Open(settings, true) != true) return;
-        RefreshIntervalMinutes = settings.RefreshIntervalMinutes;
-        MaxConcurrentRequests = settings.MaxConcurrentRequests;
+        if (_refreshing || _checkingPages) { Status(() => AppLanguage.T("Updating sources…")); return; }
         _refreshTimer.Stop();
-        _refreshTimer.Interval = TimeSpan.FromMinutes(RefreshIntervalMinutes);
+        _monitorTimer.Stop();
+        var settings = new SettingsWindow(_database, _notifications, _store, RefreshIntervalMinutes, MaxConcurrentRequests);
+        var changed = Open(settings, true) == true;
+        if (changed)
+        {
+            RefreshIntervalMinutes = settings.RefreshIntervalMinutes;
+            MaxConcurrentRequests = settings.MaxConcurrentRequests;
+            _refreshTimer.Interval = TimeSpan.FromMinutes(RefreshIntervalMinutes);
+        }
         _refreshTimer.Start();
-        await LoadSourcesAsync();
-        await LoadStoriesAsync();
+        _monitorTimer.Start();
+        if (!changed) return;
+        try
+        {
+            await _notifications.LoadAsync();
+            await _engine.InitializeAsync();
+            await LoadSourcesAsync();
+            await LoadStoriesAsync();
+        }
+        catch (Exception ex) { AppLogger.Error("Could not reload the library", ex); Status(() => ex.Message); }
     }
 }

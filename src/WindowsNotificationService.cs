@@ -114,7 +114,8 @@ public sealed class WindowsNotificationService : IDisposable
     }
 
     /// <summary>
-    /// Windows limits balloon text, so title and body are cut to fit.
+    /// Windows limits balloon text, so title and body are cut to fit; a balloon needs a body, so an
+    /// empty one shows the title.
     /// </summary>
     private void ShowBalloon(string title, string body)
     {
@@ -124,6 +125,7 @@ public sealed class WindowsNotificationService : IDisposable
             icon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Information, Text = "PELVOVO INTELLIGENCE", Visible = true };
             _icon = icon;
         }
+        if (body.Length == 0) body = title;
         icon.ShowBalloonTip(6000, title.Length > 60 ? title[..60] : title, body.Length > 250 ? body[..250] : body, System.Windows.Forms.ToolTipIcon.Info);
     }
 
