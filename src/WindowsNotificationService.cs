@@ -1,10 +1,13 @@
+using System.Runtime.InteropServices;
+
 namespace Pelvovo.Intelligence;
 
 /// <summary>
 /// Shows the store's notification rows as Windows notifications (a balloon from the notification
-/// area icon), per kind, outside quiet hours, with the chosen sound. Its settings live in the
-/// library; until the user changes them every kind is on, quiet hours are off and the system sound
-/// plays. The Notifications Center lists every row whatever these settings say.
+/// area icon, shown without Windows' own sound), per kind, outside quiet hours, with the chosen
+/// sound. Its settings live in the library; until the user changes them every kind is on, quiet
+/// hours are off and the system sound plays. The Notifications Center lists every row whatever
+/// these settings say.
 /// </summary>
 public sealed class WindowsNotificationService : IDisposable
 {
@@ -12,10 +15,38 @@ public sealed class WindowsNotificationService : IDisposable
     private readonly Dictionary<string, bool> _enabled = new(StringComparer.Ordinal);
     private long _lastShownId;
     /// <summary>
-    /// Typed as IDisposable so this class loads where Windows Forms is absent; it holds the
-    /// NotifyIcon once the first notification is shown.
+    /// Typed as IDisposable so this class loads where WPF is absent; it holds the invisible window
+    /// that owns the notification area icon once the first notification is shown.
     /// </summary>
-    private IDisposable? _icon;
+    private IDisposable? _window;
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct NotifyIconData
+    {
+        public int Size;
+        public nint Window;
+        public int Id;
+        public int Flags;
+        public int CallbackMessage;
+        public nint Icon;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string Tip;
+        public int State;
+        public int StateMask;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string Info;
+        public int TimeoutOrVersion;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)] public string InfoTitle;
+        public int InfoFlags;
+        public Guid Item;
+        public nint BalloonIcon;
+    }
+
+    private const int NimAdd = 0, NimModify = 1, NimDelete = 2, NifIcon = 0x2, NifTip = 0x4, NifInfo = 0x10, NiifInfo = 0x1, NiifNoSound = 0x10, IdiInformation = 32516;
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode, EntryPoint = "Shell_NotifyIconW")]
+    private static extern bool ShellNotifyIcon(int message, ref NotifyIconData data);
+
+    [DllImport("user32.dll", EntryPoint = "LoadIconW")]
+    private static extern nint LoadIcon(nint instance, nint name);
 
     public WindowsNotificationService(LibraryStore store) => _store = store;
 
@@ -115,19 +146,45 @@ public sealed class WindowsNotificationService : IDisposable
 
     /// <summary>
     /// Windows limits balloon text, so title and body are cut to fit; a balloon needs a body, so an
-    /// empty one shows the title.
+    /// empty one shows the title. The balloon is silent (NIIF_NOSOUND): the sound mode alone
+    /// decides what is heard.
     /// </summary>
     private void ShowBalloon(string title, string body)
     {
-        var icon = _icon as System.Windows.Forms.NotifyIcon;
-        if (icon is null)
+        var data = NewData();
+        if (_window is null)
         {
-            icon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Information, Text = "PELVOVO INTELLIGENCE", Visible = true };
-            _icon = icon;
+            // An invisible window owns the icon, which is the system's information icon.
+            var window = new System.Windows.Interop.HwndSource(0, 0, 0, 0, 0, "PELVOVO INTELLIGENCE", 0);
+            data.Window = window.Handle;
+            data.Flags = NifIcon | NifTip;
+            data.Icon = LoadIcon(0, IdiInformation);
+            if (!ShellNotifyIcon(NimAdd, ref data)) { window.Dispose(); throw new InvalidOperationException("The notification area icon could not be added."); }
+            _window = window;
         }
-        if (body.Length == 0) body = title;
-        icon.ShowBalloonTip(6000, title.Length > 60 ? title[..60] : title, body.Length > 250 ? body[..250] : body, System.Windows.Forms.ToolTipIcon.Info);
+        data.Window = Handle();
+        data.Flags = NifInfo;
+        data.InfoTitle = title.Length > 63 ? title[..63] : title;
+        data.Info = body.Length == 0 ? data.InfoTitle : body.Length > 255 ? body[..255] : body;
+        data.InfoFlags = NiifInfo | NiifNoSound;
+        if (!ShellNotifyIcon(NimModify, ref data)) throw new InvalidOperationException("Windows did not show the notification.");
     }
 
-    public void Dispose() => _icon?.Dispose();
+    private static NotifyIconData NewData() => new() { Size = Marshal.SizeOf<NotifyIconData>(), Id = 1, Tip = "PELVOVO INTELLIGENCE", Info = "", InfoTitle = "" };
+
+    private nint Handle() => ((System.Windows.Interop.HwndSource)_window!).Handle;
+
+    /// <summary>Removes the icon (NIM_DELETE) and its window.</summary>
+    private void RemoveIcon()
+    {
+        var data = NewData();
+        data.Window = Handle();
+        ShellNotifyIcon(NimDelete, ref data);
+        _window!.Dispose();
+    }
+
+    public void Dispose()
+    {
+        if (_window is not null) RemoveIcon();
+    }
 }
