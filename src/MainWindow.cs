@@ -254,6 +254,7 @@ public sealed class MainWindow : Window
 
     /// <summary>
     /// Every window opened from here gets its owner, the theme and the language before it shows.
+    /// Checks run by hand in a tool window hand their new notification rows on when it closes.
     /// </summary>
     private bool? Open(Window window, bool dialog = false)
     {
@@ -261,6 +262,7 @@ public sealed class MainWindow : Window
         AppTheme.Apply(window);
         AppLanguage.Apply(window);
         if (dialog) return window.ShowDialog();
+        window.Closed += async (_, _) => await ShowNotificationsAsync();
         window.Show();
         return null;
     }
