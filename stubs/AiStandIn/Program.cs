@@ -90,12 +90,14 @@ static async Task HandleAsync(HttpListenerContext context)
 }
 
 // Builds the answer from the prompt: the text after the instruction (after the first blank
-// line), whitespace collapsed, cut to its first two sentences; wrapped in a JSON object if asked.
+// line) without the article's Title/Source/Published lines, whitespace collapsed, cut to its
+// first two sentences; wrapped in a JSON object if asked.
 static string Answer(string prompt, bool asJson)
 {
     prompt = prompt.Replace("\r\n", "\n");
     var blank = prompt.IndexOf("\n\n", StringComparison.Ordinal);
-    var article = Regex.Replace(blank >= 0 ? prompt[(blank + 2)..] : prompt, @"\s+", " ").Trim();
+    var text = Regex.Replace(blank >= 0 ? prompt[(blank + 2)..] : prompt, @"^(Title|Source|Published): .*$", "", RegexOptions.Multiline);
+    var article = Regex.Replace(text, @"\s+", " ").Trim();
     var sentences = Regex.Split(article, @"(?<=[.!?])\s+");
     var answer = string.Join(" ", sentences.Take(2));
     if (answer.Length > 400) answer = answer[..400].TrimEnd() + "…";
