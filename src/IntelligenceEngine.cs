@@ -1,6 +1,5 @@
 namespace Pelvovo.Intelligence;
 
-
 /// <summary>Governs the OPTIONAL AI: which backend generates the answers.</summary>
 /// <remarks>
 /// The engine can speak to a local Ollama and also to an OpenAI-compatible service.
