@@ -41,7 +41,7 @@ public sealed class AiTests
     public async Task RefusedOrFailedSettingsLeaveThePreviousOnes()
     {
         await using var library = await TestLibrary.CreateAsync();
-        var fake = new RecordingProvider();
+        var fake = new FakeProvider();
         var engine = new IntelligenceEngine(library.Store, fake);
         await engine.ConfigureAsync("http://127.0.0.1:11434/", "llama3.2", IntelligenceEngine.KindOllama);
         fake.Calls.Clear();
@@ -136,25 +136,6 @@ public sealed class AiTests
         Assert.Equal(3, server.Requests.Count);
     }
 
-    private sealed class RecordingProvider : IIntelligenceProvider
-    {
-        public List<string> Calls { get; } = [];
-        public List<string> Prompts { get; } = [];
-        public bool Fail { get; set; }
-
-        public Task<IReadOnlyList<string>> GetModelsAsync(string endpoint, CancellationToken cancellationToken = default)
-        {
-            Calls.Add("models " + endpoint);
-            return Fail ? throw new HttpRequestException("Connection refused") : Task.FromResult<IReadOnlyList<string>>(["m1"]);
-        }
-
-        public Task<string> GenerateAsync(string endpoint, string model, string systemPrompt, string prompt, string? format = "json", CancellationToken cancellationToken = default)
-        {
-            Calls.Add($"generate {endpoint} {model} {format ?? "text"}");
-            Prompts.Add(prompt);
-            return Task.FromResult("answer");
-        }
-    }
 }
 
 /// <summary>An HTTP listener on a free 127.0.0.1 port that records requests and answers each with the given status and JSON.</summary>

@@ -62,7 +62,7 @@ public sealed class DashboardAndIntelligenceTests
     public async Task DailyBriefSendsRecentStoriesNumberedAndSkipsTheModelWhenThereAreNone()
     {
         await using var library = await TestLibrary.CreateAsync();
-        var provider = new RecordingProvider();
+        var provider = new FakeProvider { Answer = "brief" };
         var engine = new IntelligenceEngine(library.Store, provider);
 
         Assert.Equal("No publications were found for the selected period.", await engine.DailyBriefAsync(await library.Store.GetStoriesSinceAsync(DateTime.UtcNow.AddDays(-1), 30)));
@@ -110,15 +110,4 @@ public sealed class DashboardAndIntelligenceTests
         Assert.Equal((2, 2, 0.0), (drought.RecentCount, drought.PriorCount, drought.Momentum));
     }
 
-    private sealed class RecordingProvider : IIntelligenceProvider
-    {
-        public List<(string Prompt, string? Format)> Prompts { get; } = [];
-        public Task<IReadOnlyList<string>> GetModelsAsync(string endpoint, CancellationToken cancellationToken = default) =>
-            Task.FromResult<IReadOnlyList<string>>(["stand-in"]);
-        public Task<string> GenerateAsync(string endpoint, string model, string systemPrompt, string prompt, string? format = "json", CancellationToken cancellationToken = default)
-        {
-            Prompts.Add((prompt, format));
-            return Task.FromResult("brief");
-        }
-    }
 }

@@ -160,22 +160,13 @@ public sealed class ReadingTests
         Assert.Equal((true, saved.HtmlPath, "Fetched later"), (reread.OfflineSaved, reread.OfflinePath, reread.Content));
     }
 
-    private sealed class EchoProvider : IIntelligenceProvider
-    {
-        public Task<IReadOnlyList<string>> GetModelsAsync(string endpoint, CancellationToken cancellationToken = default) =>
-            Task.FromResult<IReadOnlyList<string>>(["m"]);
-
-        public Task<string> GenerateAsync(string endpoint, string model, string systemPrompt, string prompt, string? format = "json", CancellationToken cancellationToken = default) =>
-            Task.FromResult($"{model}@{endpoint}/{format ?? "text"}: {prompt.Split('\n')[0]} | {prompt.Split('\n')[^1]}");
-    }
-
     [Fact]
     public async Task AiAnswersAreStoredFieldByField()
     {
         await using var library = await TestLibrary.CreateAsync();
         var store = library.Store;
         var s = await SeedAsync(library);
-        var engine = new IntelligenceEngine(store, new EchoProvider());
+        var engine = new IntelligenceEngine(store, new FakeProvider());
         var story = s["b1"];
         story.Content = await store.GetStoryContentAsync(story.Id);
 

@@ -40,3 +40,29 @@ public sealed class TestLibrary : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 }
+
+/// <summary>
+/// An AI backend for the engine's tests: records each call, fails the model list when asked to, and
+/// answers with Answer, or else with the model, endpoint, format and the prompt's first and last
+/// lines.
+/// </summary>
+public sealed class FakeProvider : IIntelligenceProvider
+{
+    public List<string> Calls { get; } = [];
+    public List<(string Prompt, string? Format)> Prompts { get; } = [];
+    public bool Fail { get; set; }
+    public string? Answer { get; init; }
+
+    public Task<IReadOnlyList<string>> GetModelsAsync(string endpoint, CancellationToken cancellationToken = default)
+    {
+        Calls.Add("models " + endpoint);
+        return Fail ? throw new HttpRequestException("Connection refused") : Task.FromResult<IReadOnlyList<string>>(["m1"]);
+    }
+
+    public Task<string> GenerateAsync(string endpoint, string model, string systemPrompt, string prompt, string? format = "json", CancellationToken cancellationToken = default)
+    {
+        Calls.Add($"generate {endpoint} {model} {format ?? "text"}");
+        Prompts.Add((prompt, format));
+        return Task.FromResult(Answer ?? $"{model}@{endpoint}/{format ?? "text"}: {prompt.Split('\n')[0]} | {prompt.Split('\n')[^1]}");
+    }
+}
