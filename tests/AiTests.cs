@@ -135,7 +135,6 @@ public sealed class AiTests
         Assert.Equal("The service rejected the request (401). Check the API key and the model name.", denied.Message);
         Assert.Equal(3, server.Requests.Count);
     }
-
 }
 
 /// <summary>An HTTP listener on a free 127.0.0.1 port that records requests and answers each with the given status and JSON.</summary>
