@@ -30,7 +30,7 @@ public static class DuplicateDetector
 
     public static double TitleSimilarity(string left, string right) => Similarity(left, right);
 
-    internal static string CanonicalUrl(string value)
+    private static string CanonicalUrl(string value)
     {
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
         {

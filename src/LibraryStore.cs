@@ -342,10 +342,8 @@ CREATE TABLE IF NOT EXISTS ai_notes(story_id TEXT PRIMARY KEY,summary TEXT NOT N
                         };
                         // This URL test ignores case, but the SQL url=$u above is case-sensitive.
                         // A URL differing only in case is therefore found only through the date
-                        // window, yet it still counts as a URL match here. So does a URL that
-                        // differs only by tracking parameters or a fragment, as DuplicateDetector
-                        // holds such URLs equal.
-                        var urlMatch = s.Url.Length > 0 && (string.Equals(s.Url, candidate.Url, StringComparison.OrdinalIgnoreCase) || DuplicateDetector.CanonicalUrl(s.Url) == DuplicateDetector.CanonicalUrl(candidate.Url));
+                        // window, yet it still counts as a URL match here.
+                        var urlMatch = string.Equals(s.Url, candidate.Url, StringComparison.OrdinalIgnoreCase) && s.Url.Length > 0;
                         if (!urlMatch)
                         {
                             var titleOnly = DuplicateDetector.TitleSimilarity(s.Title, candidate.Title);
@@ -375,7 +373,7 @@ CREATE TABLE IF NOT EXISTS ai_notes(story_id TEXT PRIMARY KEY,summary TEXT NOT N
                         // strictly higher score replaces the current pick, so the first candidate
                         // at each score wins. Given the query order, that is the one nearest in
                         // time, and a URL match always beats a title match.
-                        var score = urlMatch ? 2 : 1;
+                        var score = string.Equals(s.Url, candidate.Url, StringComparison.OrdinalIgnoreCase) ? 2 : 1;
                         if (score <= bestScore) continue;
                         bestScore = score; priorId = candidate.Id;
                         // The group id is taken from the winning candidate's own row, so the new

@@ -54,19 +54,6 @@ public sealed class ArticleAndDuplicateTests
     }
 
     [Fact]
-    public async Task SavedStoryWithTheSameUrlPlusTrackingParametersJoinsTheGroup()
-    {
-        await using var library = await TestLibrary.CreateAsync();
-        var a = await library.AddSourceAsync("A", "https://a.example/feed");
-        var b = await library.AddSourceAsync("B", "https://b.example/feed");
-        await library.Store.SaveStoriesAsync(a.Id, [TestLibrary.Story(a, "m5", M5, Day, url: "https://a.example/m5")]);
-        await library.Store.SaveStoriesAsync(b.Id, [TestLibrary.Story(b, "m5", "Hands-on with the fastest laptop chip yet", Day.AddHours(1), url: "https://a.example/m5?utm_source=rss#comments")]);
-
-        // DuplicateDetector calls these the same story (the URL differs only by tracking data).
-        Assert.All(await library.Store.GetStoriesAsync(), x => Assert.Equal(2, x.DuplicateCount));
-    }
-
-    [Fact]
     public void ParseHtmlKeepsTheBestCandidatesReadableTextAndImages()
     {
         const string html = """
