@@ -22,8 +22,9 @@ public sealed class WebsiteMonitorService
 
     /// <summary>
     /// Takes the nodes the region XPath selects (the whole page when it is blank), drops script,
-    /// style and noscript, and folds whitespace, so a page that only reflows or changes outside the
-    /// region keeps its hash. The hash is SHA-256 of the text, in lower-case hex.
+    /// style and noscript, joins the region's text nodes with a space (so text moved from one
+    /// element to the next is a change) and folds whitespace, so a page that only reflows or
+    /// changes outside the region keeps its hash. The hash is SHA-256 of the text, in lower-case hex.
     /// </summary>
     public static (string Hash, string Text) Capture(string html, string regionXPath)
     {
@@ -50,7 +51,8 @@ public sealed class WebsiteMonitorService
                 throw new FormatException("The region XPath is invalid: " + exc.Message, exc);
             }
         }
-        var text = Regex.Replace(WebUtility.HtmlDecode(string.Join(" ", region.Select(x => x.InnerText))), @"\s+", " ").Trim();
+        var textNodes = region.SelectMany(x => x.DescendantsAndSelf()).Where(x => x.NodeType == HtmlNodeType.Text);
+        var text = Regex.Replace(WebUtility.HtmlDecode(string.Join(" ", textNodes.Select(x => x.InnerText))), @"\s+", " ").Trim();
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
         return (hash, text);
     }

@@ -57,6 +57,10 @@ public sealed class WebsiteMonitorTests
 
         Assert.Equal(original.Hash, WebsiteMonitorService.Capture(Page("Weekend offers", "10"), Region).Hash);
         Assert.NotEqual(original.Hash, WebsiteMonitorService.Capture(Page("Offers", "11"), Region).Hash);
+        // Neighbouring elements' text stays apart, so text moved from one cell to the next is a change.
+        Assert.Equal("Prices Basic plan: 9 EUR", WebsiteMonitorService.Capture("<div id=\"prices\"><h2>Prices</h2><p>Basic plan: 9 EUR</p></div>", "//div[@id='prices']").Text);
+        Assert.NotEqual(WebsiteMonitorService.Capture("<table><tr><td>1</td><td>23</td></tr></table>", "//tr").Hash,
+            WebsiteMonitorService.Capture("<table><tr><td>12</td><td>3</td></tr></table>", "//tr").Hash);
         // A blank region watches the whole page, so the header counts there.
         Assert.NotEqual(WebsiteMonitorService.Capture(Page("Offers", "10"), " ").Hash,
             WebsiteMonitorService.Capture(Page("Weekend offers", "10"), " ").Hash);
