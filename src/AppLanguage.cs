@@ -158,6 +158,7 @@ public static class AppLanguage
         ["Checks run every 30 minutes while PELVOVO is open. Page text is normalized before comparison."]="Проверка выполняется каждые 30 минут, пока PELVOVO запущен. Перед сравнением текст страницы нормализуется.",
         ["Check failed · "]="Ошибка проверки · ",
         ["Page added; baseline captured."]="Страница добавлена, исходное состояние сохранено.",
+        ["This page is already monitored and keeps its region: "]="Эта страница уже отслеживается, её область остаётся прежней: ",["the whole page"]="вся страница",
         ["HTTPS or HTTP page URL"]="Адрес страницы HTTP или HTTPS",
         ["Region XPath (optional; blank monitors the whole page)"]="Область XPath (необязательно; пусто — вся страница)",
         ["Rule saved."]="Правило сохранено.",

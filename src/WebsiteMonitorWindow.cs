@@ -120,11 +120,13 @@ public sealed class WebsiteMonitorWindow : Window
             await _store.AddMonitorAsync(uri.Host + uri.AbsolutePath.TrimEnd('/'), dialog.PageUrl, dialog.RegionXPath);
             var monitor = (await _store.GetMonitorsAsync()).First(x => x.Url == dialog.PageUrl);
             // A page that is already monitored keeps its region, so a capture of another region is
-            // not stored as its check.
-            if (monitor.RegionXPath == dialog.RegionXPath) await _store.SaveMonitorCheckAsync(monitor.Id, baseline.Hash, baseline.Text);
+            // not stored as its check, and the status names the region it keeps.
+            var sameRegion = monitor.RegionXPath == dialog.RegionXPath;
+            if (sameRegion) await _store.SaveMonitorCheckAsync(monitor.Id, baseline.Hash, baseline.Text);
             await LoadMonitorsAsync();
             _monitors.SelectedItem = _monitors.ItemsSource.OfType<WebsiteMonitor>().First(x => x.Id == monitor.Id);
-            _status.Text = AppLanguage.T("Page added; baseline captured.");
+            _status.Text = sameRegion ? AppLanguage.T("Page added; baseline captured.")
+                : AppLanguage.T("This page is already monitored and keeps its region: ") + (monitor.RegionXPath.Length > 0 ? monitor.RegionXPath : AppLanguage.T("the whole page"));
         }
         catch (Exception x) { MessageBox.Show(this, x.Message, AppLanguage.T("Monitor a page"), MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
