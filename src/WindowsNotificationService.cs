@@ -106,7 +106,8 @@ public sealed class WindowsNotificationService : IDisposable
     /// <summary>
     /// Takes the rows newer than the last one handed here. Outside quiet hours it plays one sound for
     /// the batch, whatever the per-kind toggles say, and shows each row of an enabled kind. Returns
-    /// the rows shown.
+    /// the rows shown. The batch's sound is that of its first kind in this order: a source error, a
+    /// keyword match, a website change, any other kind, new publications last.
     /// </summary>
     public IReadOnlyList<AppNotification> ShowNew(IEnumerable<AppNotification> rows, DateTime? localNow = null)
     {
@@ -114,7 +115,8 @@ public sealed class WindowsNotificationService : IDisposable
         if (fresh.Count == 0) return [];
         _lastShownId = fresh[^1].Id;
         if (IsQuietTime((localNow ?? DateTime.Now).TimeOfDay)) return [];
-        try { PlaySound(fresh[0].Kind); } catch (Exception ex) { AppLogger.Error("Notification sound failed", ex); }
+        var soundKind = fresh.Select(x => x.Kind).MinBy(kind => kind switch { "source-error" => 0, "keyword-match" => 1, "website-change" => 2, "new-article" => 4, _ => 3 })!;
+        try { PlaySound(soundKind); } catch (Exception ex) { AppLogger.Error("Notification sound failed", ex); }
         var shown = fresh.Where(x => IsEnabled(x.Kind)).ToList();
         foreach (var row in shown)
         {
