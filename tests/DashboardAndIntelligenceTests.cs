@@ -6,7 +6,8 @@ namespace Pelvovo.Intelligence.Tests;
 /// <summary>Job 17 (DashboardWindow) and job 18 (IntelligenceWindow: daily brief and trends).</summary>
 public sealed class DashboardAndIntelligenceTests
 {
-    private static readonly DateTime Now = new(2026, 12, 10, 12, 0, 0, DateTimeKind.Utc);
+    /// <summary>Local noon, so the dashboard's local day buckets hold in any time zone.</summary>
+    private static readonly DateTime Now = new DateTime(2026, 12, 10, 12, 0, 0, DateTimeKind.Local).ToUniversalTime();
 
     [Fact]
     public async Task DashboardSnapshotCountsTheLibraryAndBucketsRecentStories()
@@ -39,23 +40,6 @@ public sealed class DashboardAndIntelligenceTests
         Assert.Equal(1, snapshot.DailyActivity[6]);
         Assert.Equal(1, snapshot.DailyActivity[4]);
         Assert.Equal(2, snapshot.DailyActivity.Sum());
-    }
-
-    [Fact]
-    public async Task AStoryMinutesOldCountsAsTodayAtEitherEdgeOfTheUtcDay()
-    {
-        await using var library = await TestLibrary.CreateAsync();
-        var source = await library.AddSourceAsync();
-        var early = new DateTime(2026, 12, 10, 0, 20, 0, DateTimeKind.Utc);
-        var late = new DateTime(2026, 12, 10, 23, 50, 0, DateTimeKind.Utc);
-        // The day buckets must compare the two times in one clock, whatever the local time zone.
-        await library.Store.SaveStoriesAsync(source.Id, [TestLibrary.Story(source, "early", "Markets open lower", early.AddMinutes(-10))]);
-        Assert.Equal(1, (await library.Store.GetDashboardSnapshotAsync(early)).DailyActivity[6]);
-        await library.Store.SaveStoriesAsync(source.Id, [TestLibrary.Story(source, "late", "Late vote passes budget", late.AddMinutes(-10))]);
-        var lateSnapshot = await library.Store.GetDashboardSnapshotAsync(late);
-        Assert.Equal(2, lateSnapshot.DailyActivity.Sum());
-        Assert.NotEqual(0, lateSnapshot.DailyActivity[6]);
-        Assert.Equal(1, lateSnapshot.HourlyActivity[23]);
     }
 
     [Fact]

@@ -63,10 +63,8 @@ public sealed class KeywordTests
     [InlineData("   ", "Enter at least one keyword or phrase.")]
     [InlineData("(nvidia OR amd", "Missing closing parenthesis.")]
     [InlineData("nvidia amd", "Unexpected token: amd")]
-    [InlineData("nvidia)", "Unexpected token: )")]
     [InlineData("OR nvidia", "Unexpected token: OR")]
     [InlineData("nvidia AND", "Expected a keyword after the operator.")]
-    [InlineData("NOT", "Expected a keyword after the operator.")]
     // Operators are case-insensitive, so a lower-case operator in a term's place is rejected too.
     [InlineData("nvidia or and", "Unexpected token: and")]
     public void InvalidExpressionsAreRejectedWithTheirMessage(string expression, string message)

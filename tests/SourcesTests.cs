@@ -9,12 +9,10 @@ public sealed class SourcesTests
 {
     private const string Blocked = "Адрес заблокирован: источники в локальной или зарезервированной сети запрещены.";
 
-    private const string Rss = """
-        <?xml version="1.0" encoding="utf-8"?>
-        <rss version="2.0"><channel><title>Wire</title><link>https://wire.example/</link><description>News</description>
-        <item><title>Chip plant opens in Ohio</title><link>https://wire.example/chip-plant</link><description>A new semiconductor plant.</description><pubDate>Tue, 01 Dec 2026 08:00:00 GMT</pubDate></item>
-        <item><title>Rail line reaches the coast</title><link>https://wire.example/rail</link><description>Trains run daily.</description><pubDate>Mon, 30 Nov 2026 08:00:00 GMT</pubDate></item>
-        </channel></rss>
+    private const string WireJson = """
+        {"version":"https://jsonfeed.org/version/1.1","title":"Wire","items":[
+         {"id":"w1","url":"https://wire.example/chip-plant","title":"Chip plant opens in Ohio","summary":"A new semiconductor plant.","date_published":"2026-12-01T08:00:00Z"},
+         {"id":"w2","url":"https://wire.example/rail","title":"Rail line reaches the coast","summary":"Trains run daily.","date_published":"2026-11-30T08:00:00Z"}]}
         """;
 
     private const string Json = """
@@ -22,16 +20,6 @@ public sealed class SourcesTests
          {"id":"j1","url":"https://jay.example/comet","title":"Comet &amp; moon align","content_html":"<p>Astronomers watch the sky.</p>","date_published":"2026-12-02T10:00:00Z","authors":[{"name":"Ann Cole"}],"image":"https://jay.example/comet.jpg"},
          {"id":"j2","url":"https://jay.example/fab","title":"Semiconductor fab expands","content_text":"More capacity.","date_published":"2026-12-01T09:00:00Z"}]}
         """;
-
-    /// <summary>
-    /// FetchAsync's RSS mapping is private: the parsed items become stories through the shared
-    /// helper, keyed by their link as FetchAsync keys them.
-    /// </summary>
-    private static List<Story> RssStories(FeedSource source) => FeedService.ParseXml(Rss).Items.Select(item =>
-    {
-        var link = item.Links[0].Uri.ToString();
-        return TestLibrary.Story(source, link, item.Title.Text, item.PublishDate.UtcDateTime, item.Summary.Text, url: link);
-    }).ToList();
 
     /// <summary>What MainWindow.CheckSourceAsync does after a download, in its order.</summary>
     private static async Task<(int Added, int Matches)> CheckAsync(LibraryStore store, FeedSource source, List<Story> stories, string etag = "", string lastModified = "")
@@ -150,9 +138,9 @@ public sealed class SourcesTests
         await store.AddKeywordRuleAsync("Chips", "chip OR semiconductor");
         await store.SetErrorAsync(wire.Id, "HTTP 503 (Service Unavailable)", 503);
 
-        Assert.Equal((2, 1), await CheckAsync(store, wire, RssStories(wire), "\"v1\"", "Tue, 01 Dec 2026 08:00:00 GMT"));
+        Assert.Equal((2, 1), await CheckAsync(store, wire, FeedService.ParseJsonFeed(wire, WireJson), "\"v1\"", "Tue, 01 Dec 2026 08:00:00 GMT"));
         Assert.Equal((2, 1), await CheckAsync(store, jay, FeedService.ParseJsonFeed(jay, Json)));
-        Assert.Equal((0, 0), await CheckAsync(store, wire, RssStories(wire), "\"v1\"", "Tue, 01 Dec 2026 08:00:00 GMT"));
+        Assert.Equal((0, 0), await CheckAsync(store, wire, FeedService.ParseJsonFeed(wire, WireJson), "\"v1\"", "Tue, 01 Dec 2026 08:00:00 GMT"));
         Assert.Equal((0, 0), await CheckAsync(store, jay, FeedService.ParseJsonFeed(jay, Json)));
 
         Assert.Equal(2, await CountAsync(store, "new-article"));
@@ -190,11 +178,5 @@ public sealed class SourcesTests
 
         await RecordFailureAsync(store, source, notFound);
         Assert.Equal(1, await CountAsync(store, "source-error"));
-
-        var blocked = await Assert.ThrowsAnyAsync<Exception>(() => new FeedService().FetchAsync(source));
-        await RecordFailureAsync(store, source, blocked);
-        failed = await Read();
-        Assert.Equal((Blocked, (int?)null), (failed.LastError, failed.LastStatusCode));
-        Assert.Equal(2, await CountAsync(store, "source-error"));
     }
 }

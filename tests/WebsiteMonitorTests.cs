@@ -19,13 +19,13 @@ public sealed class WebsiteMonitorTests
         await using var library = await TestLibrary.CreateAsync();
         var store = library.Store;
         const string url = "https://shop.example.com/offers/";
-        // As WebsiteMonitorWindow.Add_Click: capture, add, find by URL, save the baseline.
-        var baseline = WebsiteMonitorService.Capture(Page("Offers", "10"), Region);
-        var uri = new Uri(url);
-        await store.AddMonitorAsync(uri.Host + uri.AbsolutePath.TrimEnd('/'), url, Region);
-        var monitor = (await store.GetMonitorsAsync()).First(x => x.Url == url);
+        await store.AddMonitorAsync("shop.example.com/offers", url, Region);
+        // A page that is already monitored keeps its name and region.
+        await store.AddMonitorAsync("Offers again", url);
+        var monitor = Assert.Single(await store.GetMonitorsAsync());
         Assert.Equal(("shop.example.com/offers", Region), (monitor.Name, monitor.RegionXPath));
 
+        var baseline = WebsiteMonitorService.Capture(Page("Offers", "10"), Region);
         Assert.False(await store.SaveMonitorCheckAsync(monitor.Id, baseline.Hash, baseline.Text));
         Assert.Empty(await store.GetWebsiteChangesAsync(monitor.Id));
         Assert.Empty(await store.GetNotificationsAsync());
