@@ -416,8 +416,12 @@ public sealed class FeedService
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         if (!string.IsNullOrEmpty(etag)) request.Headers.TryAddWithoutValidation("If-None-Match", etag);
         if (!string.IsNullOrEmpty(lastModified)) request.Headers.TryAddWithoutValidation("If-Modified-Since", lastModified);
-        using HttpResponseMessage response = await (UseSystemProxy ? ProxyClient : Client)
-            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+        HttpClient client = UseSystemProxy ? ProxyClient : Client;
+        // With ResponseHeadersRead the client's timeout ends at the headers, so the same span is
+        // given to the body read as well.
+        using var timeout = new CancellationTokenSource(client.Timeout);
+        using HttpResponseMessage response = await client
+            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         // A 304 carries no body. The caller's validators are echoed back unchanged and the result
         // is flagged NotModified, so FetchAsync keeps its stored ETag and Last-Modified values.
         if (response.StatusCode == HttpStatusCode.NotModified)
@@ -436,11 +440,11 @@ public sealed class FeedService
         if (response.Content.Headers.ContentLength > maxBytes)
             throw new InvalidOperationException($"Response exceeds the {maxBytes / 1_000_000} MB size limit.");
 
-        await using Stream input = await response.Content.ReadAsStreamAsync();
+        await using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
         using var memory = new MemoryStream();
         byte[] buffer = new byte[8192];
         int n;
-        while ((n = await input.ReadAsync(buffer)) > 0)
+        while ((n = await input.ReadAsync(buffer, timeout.Token)) > 0)
         {
             // Stops before the buffer grows past maxBytes. For example, with a 5,000,000 limit,
             // holding 4,995,000 bytes and reading 8,192 more throws instead of writing.

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using Pelvovo.Intelligence;
 using Xunit;
 
@@ -157,6 +158,38 @@ public sealed class SourcesTests
         Assert.NotEqual("", status.LastSuccessUtc);
         Assert.Equal(status.LastAttemptUtc, status.LastSuccessUtc);
         Assert.StartsWith("Last success: ", status.LastSuccessLabel);
+    }
+
+    [Fact]
+    public async Task AFeedBodyThatStallsAfterItsHeadersTimesOut()
+    {
+        await using var library = await TestLibrary.CreateAsync();
+        var source = await library.AddSourceAsync("Stalled", "http://203.0.113.7/feed.xml");
+        // The system proxy, on this machine, sends the feed's headers and then no more bytes.
+        using var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var serve = Task.Run(async () =>
+        {
+            using var client = await proxy.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var buffer = new byte[4096];
+            await stream.ReadAsync(buffer);
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Type: application/rss+xml\r\nContent-Length: 1000\r\n\r\n<rss>"u8.ToArray());
+            while (await stream.ReadAsync(buffer) > 0) { }
+        });
+        var systemProxy = HttpClient.DefaultProxy;
+        // Local addresses bypass it, so the AI tests' servers on 127.0.0.1 are still reached directly.
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)proxy.LocalEndpoint).Port}", BypassOnLocal: true);
+        FeedService.UseSystemProxy = true;
+        try
+        {
+            var fetch = new FeedService().FetchAsync(source);
+            Assert.Same(fetch, await Task.WhenAny(fetch, Task.Delay(TimeSpan.FromSeconds(60))));
+            await RecordFailureAsync(library.Store, source, await Assert.ThrowsAnyAsync<OperationCanceledException>(() => fetch));
+            Assert.StartsWith("Тайм-аут", Assert.Single(await library.Store.GetSourcesAsync()).LastError);
+            await serve;
+        }
+        finally { FeedService.UseSystemProxy = false; HttpClient.DefaultProxy = systemProxy; }
     }
 
     [Fact]
