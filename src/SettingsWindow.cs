@@ -45,11 +45,15 @@ public sealed class SettingsWindow : Window
         Loaded += async (_, _) =>
         {
             AppTheme.Apply(this);
-            await LoadMaintenanceSettingsAsync();
-            var value = await _store.GetSettingAsync("updates.automaticCheck");
-            // A missing or unparsable stored value counts as on. Only a stored "False" turns the
-            // checkbox off.
-            _automaticUpdateCheck.IsChecked = !bool.TryParse(value, out var parsed) || parsed;
+            try
+            {
+                await LoadMaintenanceSettingsAsync();
+                var value = await _store.GetSettingAsync("updates.automaticCheck");
+                // A missing or unparsable stored value counts as on. Only a stored "False" turns the
+                // checkbox off.
+                _automaticUpdateCheck.IsChecked = !bool.TryParse(value, out var parsed) || parsed;
+            }
+            catch (Exception ex) { _status.Text = "Could not load settings: " + ex.Message; }
         };
         // At a large Windows scale the window may be taller than the screen, so the
         // content has to scroll rather than run off the bottom.
@@ -246,8 +250,16 @@ public sealed class SettingsWindow : Window
         // IsChecked is set in the initializer, before the handlers are attached, so building the
         // list does not write every kind back.
         var check = new CheckBox { Content = label, IsChecked = _notifications.IsEnabled(kind), Foreground = Brush("#F1ECE3"), Margin=new Thickness(2,4,0,4), Padding=new Thickness(0,3,0,3) };
-        check.Checked += async (_, _) => await _notifications.SetEnabledAsync(kind, true);
-        check.Unchecked += async (_, _) => await _notifications.SetEnabledAsync(kind, false);
+        check.Checked += async (_, _) =>
+        {
+            try { await _notifications.SetEnabledAsync(kind, true); }
+            catch (Exception ex) { _status.Text = "Could not save notification setting: " + ex.Message; }
+        };
+        check.Unchecked += async (_, _) =>
+        {
+            try { await _notifications.SetEnabledAsync(kind, false); }
+            catch (Exception ex) { _status.Text = "Could not save notification setting: " + ex.Message; }
+        };
         root.Children.Add(check);
     }
 
