@@ -290,7 +290,9 @@ public static class AppTheme
     {
         switch (element)
         {
-            case TextBlock text:
+            // Only a brush set on the text block itself is remapped. An inherited one, such as an
+            // accent button's text color, is not pinned, so it keeps following its parent.
+            case TextBlock text when text.ReadLocalValue(TextBlock.ForegroundProperty) != DependencyProperty.UnsetValue:
                 text.Foreground = MapForeground(text.Foreground);
                 break;
             case Button button:
