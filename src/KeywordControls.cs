@@ -171,8 +171,11 @@ public sealed class KeywordWindow : Window
 
     private async Task LoadHitsAsync()
     {
+        // With no rule selected, as after the rule list reloads, the hits list is emptied.
         if (_rules.SelectedItem is KeywordRule rule)
             _hits.ItemsSource = await _store.GetKeywordHitsAsync(rule.Id);
+        else
+            _hits.ItemsSource = null;
     }
 
     private async void Add_Click(object sender, RoutedEventArgs e)
