@@ -253,12 +253,12 @@ public sealed class SettingsWindow : Window
         check.Checked += async (_, _) =>
         {
             try { await _notifications.SetEnabledAsync(kind, true); }
-            catch (Exception ex) { _status.Text = "Could not save notification setting: " + ex.Message; }
+            catch (Exception ex) { _status.Text = AppLanguage.T("Could not save settings: ") + ex.Message; }
         };
         check.Unchecked += async (_, _) =>
         {
             try { await _notifications.SetEnabledAsync(kind, false); }
-            catch (Exception ex) { _status.Text = "Could not save notification setting: " + ex.Message; }
+            catch (Exception ex) { _status.Text = AppLanguage.T("Could not save settings: ") + ex.Message; }
         };
         root.Children.Add(check);
     }
