@@ -165,7 +165,8 @@ public sealed class SourcesTests
     {
         await using var library = await TestLibrary.CreateAsync();
         var source = await library.AddSourceAsync("Stalled", "http://203.0.113.7/feed.xml");
-        // The system proxy, on this machine, sends the feed's headers and then no more bytes.
+        // A documentation address passes the address guard; the request goes to the system proxy,
+        // a server on this machine that sends the feed's headers and then no more bytes.
         using var proxy = new TcpListener(IPAddress.Loopback, 0);
         proxy.Start();
         var serve = Task.Run(async () =>
